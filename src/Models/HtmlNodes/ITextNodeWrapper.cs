@@ -1,0 +1,3 @@
+namespace DalvaNo.HtmlArk.Models.HtmlNodes
+{
+}
