@@ -6,6 +6,7 @@ using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
 using AngleSharp;
+using AngleSharp.Dom;
 using AngleSharp.Html.Dom;
 using DalvaNo.HtmlArk.Models.HtmlNodes;
 using DalvaNo.HtmlArk.Models.Resources;
@@ -72,7 +73,7 @@ namespace DalvaNo.HtmlArk
             return document.ToHtml();
         }
 
-        private static HtmlNodeWrapper WrapHtmlNode(AngleSharp.Dom.IElement element) => element switch
+        private static HtmlNodeWrapper WrapHtmlNode(IElement element) => element switch
         {
             IHtmlImageElement imageNode => new ImageNodeWrapper(imageNode),
             IHtmlLinkElement linkNode => new LinkNodeWrapper(linkNode),
