@@ -25,11 +25,14 @@ namespace DalvaNo.HtmlArk.Tests
         {
             Write("index.html", Page);
             Write("missing.html", @"<img src=""img/missing.png""><img src=""img/logo.png"">");
-            Write("css/site.css", "@font-face { font-family: F; src: url(\"../fonts/f.woff2\") format(\"woff2\"); }\nbody { background-image: url(../img/bg.png); }");
+            Write("css/site.css", "@font-face { font-family: F; src: url(\"../fonts/f.woff2\") format(\"woff2\"); }\nbody { background-image: url(../img/bg.png); }"
+                + $"\n@media screen {{ p {{ background-image: url(../img/media.png); }} }}\nh1 {{ background-image: url({new Uri(Path.Combine(_root, "img", "a b.png")).AbsoluteUri}); }}");
             Write("js/app.js", "alert(1);");
             Write("img/logo.png", "LOGO");
             Write("img/bg.png", "BG");
             Write("img/inline.png", "INLINE");
+            Write("img/media.png", "MEDIA");
+            Write("img/a b.png", "SPACE");
             Write("fonts/f.woff2", "FONT");
         }
 
@@ -60,6 +63,8 @@ namespace DalvaNo.HtmlArk.Tests
             var css = LinkedCss(html, "data:text/css;base64,");
             Assert.Contains($"url(\"{DataUri("font/woff2", "FONT")}\")", css);
             Assert.Contains($"url({DataUri("image/png", "BG")})", css);
+            Assert.Contains($"url({DataUri("image/png", "MEDIA")})", css);
+            Assert.Contains($"url({DataUri("image/png", "SPACE")})", css);
         }
 
         [Fact]

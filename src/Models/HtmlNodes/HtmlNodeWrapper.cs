@@ -88,16 +88,18 @@ namespace DalvaNo.HtmlArk.Models.HtmlNodes
         public abstract void EmbedContents(string contents);
 
         /// <summary>
-        /// Returns each distinct URL found in style rule declarations and in font-face src values.
-        /// Only list-valued properties are inspected.
+        /// Returns each distinct URL found in style rule declarations and in font-face src values,
+        /// including those inside grouping rules such as media or supports blocks. Only
+        /// list-valued properties are inspected.
         /// </summary>
         protected static HashSet<Uri> CollectNestedCssResourceUris(string resourceContents)
         {
             // Parse current resource as a CSS style sheet and find all nested resources.
             var cssStyleSheet = new CssParser().ParseStyleSheet(resourceContents);
+            var cssRules = FlattenRules(cssStyleSheet.Rules).ToList();
 
             // Unroll nested resources as URIs.
-            var uris = from styleRule in cssStyleSheet.Rules
+            var uris = from styleRule in cssRules
                        let rule = styleRule as ICssStyleRule
                        where rule != null
                        from prop in rule.Style
@@ -108,7 +110,7 @@ namespace DalvaNo.HtmlArk.Models.HtmlNodes
                        select new Uri(url, UriKind.RelativeOrAbsolute);
 
             // Unroll font face URIs as well.
-            var fontUris = from fontFaceRule in cssStyleSheet.Rules
+            var fontUris = from fontFaceRule in cssRules
                            let rule = fontFaceRule as ICssFontFaceRule
                            where rule != null
                            from prop in rule
@@ -125,6 +127,9 @@ namespace DalvaNo.HtmlArk.Models.HtmlNodes
             // Union plus HashSet removes duplicates, so a URL used in several rules is fetched and
             // replaced once.
             return new HashSet<Uri>(uris.Union(fontUris));
+
+            static IEnumerable<ICssRule> FlattenRules(IEnumerable<ICssRule> rules)
+                => rules.SelectMany(rule => rule is ICssGroupingRule groupingRule ? FlattenRules(groupingRule.Rules) : new[] { rule });
         }
     }
 

@@ -56,7 +56,7 @@ namespace DalvaNo.HtmlArk.Models.Resources
             string parentResourceContents = Encoding.UTF8.GetString(ParentResource.Contents);
             // Every occurrence of the raw URI text is replaced, so duplicate references share one
             // data URI.
-            parentResourceContents = parentResourceContents.Replace(_rawSourceUri.ToString(), newSrc);
+            parentResourceContents = parentResourceContents.Replace(_rawSourceUri.OriginalString, newSrc);
             ParentResource.Contents = Encoding.UTF8.GetBytes(parentResourceContents);
             // The parent is re-embedded after each nested resource, so the node always holds the
             // latest rewritten text.

@@ -64,7 +64,7 @@ namespace DalvaNo.HtmlArk.Services.Html
             var parentContents = Encoding.UTF8.GetString(ParentResource.Contents);
             // Replaces every occurrence of the address exactly as written in the parent, so the
             // raw form, not the resolved Uri, must be matched.
-            parentContents = parentContents.Replace(_rawSourceUri.ToString(), dataUri);
+            parentContents = parentContents.Replace(_rawSourceUri.OriginalString, dataUri);
             ParentResource.Contents = Encoding.UTF8.GetBytes(parentContents);
             // The parent is re-embedded after each nested replacement, so its node always carries
             // the latest contents.
