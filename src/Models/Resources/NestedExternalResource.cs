@@ -21,12 +21,12 @@ namespace DalvaNo.HtmlArk.Models.Resources
             // as written.
             _rawSourceUri = uri;
 
-            var isParentHttps = ParentResource.HtmlNode.ParsedSourceUri == null;
+            var isParentUriMissing = ParentResource.HtmlNode.ParsedSourceUri == null;
             // Absolute URIs are used as they are. When the parent node has no parsed source URI, a
             // relative URI stays relative, with its query and fragment removed. Otherwise it is
             // resolved against the parent's URI.
             Uri = uri.IsAbsoluteUri ? uri
-                : isParentHttps ? RemoveQueryStringAndHash(uri) : new Uri(ParentResource.HtmlNode.ParsedSourceUri, uri);
+                : isParentUriMissing ? RemoveQueryStringAndHash(uri) : new Uri(ParentResource.HtmlNode.ParsedSourceUri, uri);
         }
 
         public HtmlNodeWrapper HtmlNode => ParentResource.HtmlNode;
