@@ -74,7 +74,7 @@ namespace DalvaNo.HtmlArk.Models.HtmlNodes
         }
 
         /// <summary>
-        /// Tells whether the current node can ben collected. For example, an image without Src
+        /// Tells whether the current node can be collected. For example, an image without Src
         /// attribute is not worth collecting, since it will be anyway a broken image in the final
         /// page.
         /// </summary>
